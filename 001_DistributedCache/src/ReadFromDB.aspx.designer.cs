@@ -1,0 +1,7 @@
+namespace DistributedCache
+{
+    public partial class ReadFromDB
+    {
+        protected global::System.Web.UI.HtmlControls.HtmlForm form1;
+    }
+}
