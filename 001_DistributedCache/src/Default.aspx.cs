@@ -89,7 +89,7 @@ namespace DistributedCache
             StringBuilder sb1 = new StringBuilder();
             string dependencyFilePath = Server.MapPath("Test.txt");
 
-            string sqlconString = "server=db-server.example\\SQL2005ENT;database=QuestionAnswer;Integrated Security=FALSE;user=<db-user>;pwd=<db-password>;App=SampleApp";
+            string sqlconString = System.Configuration.ConfigurationManager.ConnectionStrings["QuestionAnswer"].ConnectionString;
          
             // Unlike ReadFromDB, a new connection is opened and closed per read, so pooling cost
             // is inside the timing.

@@ -71,7 +71,7 @@ namespace DistributedCache
             DateTime dt1 = System.DateTime.Now;
             StringBuilder sb1 = new StringBuilder();
             string dependencyFilePath = Server.MapPath("Test.txt");
-            string sqlconString="server=db-server.example\\SQL2005ENT;database=QuestionAnswer;Integrated Security=FALSE;user=<db-user>;pwd=<db-password>;App=SampleApp";
+            string sqlconString = System.Configuration.ConfigurationManager.ConnectionStrings["QuestionAnswer"].ConnectionString;
             SqlConnection conn = new SqlConnection(sqlconString);
             // One connection is opened for all 1000 queries, so the figure measures query cost
             // without per-read connection setup.

@@ -64,7 +64,7 @@ namespace DistributedCache
             DateTime startTime = DateTime.Now;
             StringBuilder sb = new StringBuilder();
             string dataSourcePath = Server.MapPath("Test.txt");
-             string dbcoonection="server=dbhost.example\\SQL2005ENT;database=QuestionAnswer;Integrated Security=FALSE;user=<db-user>;pwd=<db-password>;App=SampleApp";
+             string dbcoonection = System.Configuration.ConfigurationManager.ConnectionStrings["QuestionAnswer"].ConnectionString;
             // A new connection is opened and closed on each of the 100 passes, so each pass pays
             // the open cost as part of the measured time.
             for (int n = 0; n < 100; n++)
