@@ -48,6 +48,7 @@ public class SiteTests : IDisposable
     [Fact]
     public void ReadFromDBTimesDiskCacheAndDatabase()
     {
+        Assert.Contains("Reading from database took", Get("ReadFromDB.aspx"));
         Get("Default.aspx");
         var page = Get("ReadFromDB.aspx");
         Assert.Contains("Reading from disk took", page);

@@ -35,9 +35,8 @@ namespace DistributedCache
             StringBuilder sb = new StringBuilder();
             for (int i = 0; i < 1000; i++)
             {
-                // Throws if "Key" is absent, since Get returns null and ToString is then called;
-                // this page never adds the entry itself.
-                sb = sb.Append(cache.Get("Key").ToString());
+                // An absent "Key" appends nothing, since this page never adds the entry itself.
+                sb = sb.Append(Convert.ToString(cache.Get("Key")));
             }
             DateTime dt2 = System.DateTime.Now;
 
