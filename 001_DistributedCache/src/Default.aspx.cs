@@ -128,9 +128,8 @@ namespace DistributedCache
             {
                 string dependencyFilePath = Server.MapPath("Test.txt");
                 Object obj = GetObjectFromFile(dependencyFilePath);
-                // TimeSpan(0, 5, 60) normalises to 6 minutes, so reloaded entries slide longer
-                // than the 5:10 set on first load.
-                cache.Add(Key, obj, dependencyFilePath, Cache.NoAbsoluteExpiration, new TimeSpan(0, 5, 60), CacheItemPriority.Normal, new CacheItemRemovedCallback(onRemoveCallback));
+                // Reloaded entries slide for the same 5:10 as on first load.
+                cache.Add(Key, obj, dependencyFilePath, Cache.NoAbsoluteExpiration, new TimeSpan(0, 5, 10), CacheItemPriority.Normal, new CacheItemRemovedCallback(onRemoveCallback));
             }
             
             // If the Cache item is removed because of expiration or when applications just

@@ -97,10 +97,9 @@ namespace DistributedCache
                string dependencyPath = Server.MapPath("Test.txt");
                //get the data resource 
                object data = this.GetObjectFromFile(dependencyPath);
-               // This TimeSpan is 5 minutes plus 60 seconds, so the window here is six minutes,
-               // longer than the first load's 5:10.
+               // The window here is the same 5:10 as on first load.
                cache.Add(Key, data,dependencyPath, Cache.NoAbsoluteExpiration
-                                           , new TimeSpan(0, 5, 60)
+                                           , new TimeSpan(0, 5, 10)
                                            , System.Web.Caching.CacheItemPriority.Normal
                                            , new CacheItemRemovedCallback(onRemoveCallback));            
            }
