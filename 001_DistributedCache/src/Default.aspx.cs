@@ -87,7 +87,6 @@ namespace DistributedCache
         {
             DateTime dt1 = System.DateTime.Now;
             StringBuilder sb1 = new StringBuilder();
-            string dependencyFilePath = Server.MapPath("Test.txt");
 
             string sqlconString = System.Configuration.ConfigurationManager.ConnectionStrings["QuestionAnswer"].ConnectionString;
          

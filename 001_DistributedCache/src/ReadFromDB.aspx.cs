@@ -69,7 +69,6 @@ namespace DistributedCache
         {
             DateTime dt1 = System.DateTime.Now;
             StringBuilder sb1 = new StringBuilder();
-            string dependencyFilePath = Server.MapPath("Test.txt");
             string sqlconString = System.Configuration.ConfigurationManager.ConnectionStrings["QuestionAnswer"].ConnectionString;
             SqlConnection conn = new SqlConnection(sqlconString);
             // One connection is opened for all 1000 queries, so the figure measures query cost
