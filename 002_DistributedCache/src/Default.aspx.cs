@@ -63,7 +63,6 @@ namespace DistributedCache
         {
             DateTime startTime = DateTime.Now;
             StringBuilder sb = new StringBuilder();
-            string dataSourcePath = Server.MapPath("Test.txt");
              string dbcoonection = System.Configuration.ConfigurationManager.ConnectionStrings["QuestionAnswer"].ConnectionString;
             // A new connection is opened and closed on each of the 100 passes, so each pass pays
             // the open cost as part of the measured time.
