@@ -63,12 +63,12 @@ namespace DistributedCache
         {
             DateTime startTime = DateTime.Now;
             StringBuilder sb = new StringBuilder();
-             string dbcoonection = System.Configuration.ConfigurationManager.ConnectionStrings["QuestionAnswer"].ConnectionString;
+            string dbConnectionString = System.Configuration.ConfigurationManager.ConnectionStrings["QuestionAnswer"].ConnectionString;
             // A new connection is opened and closed on each of the 100 passes, so each pass pays
             // the open cost as part of the measured time.
             for (int n = 0; n < 100; n++)
             {
-                SqlConnection cn = new SqlConnection(dbcoonection);
+                SqlConnection cn = new SqlConnection(dbConnectionString);
                 cn.Open();
                 SqlCommand cmd = new SqlCommand("select data from test where id=1",cn);                
                 SqlDataReader dr=cmd.ExecuteReader();
