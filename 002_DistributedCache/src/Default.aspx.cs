@@ -113,9 +113,7 @@ namespace DistributedCache
        }
         private object GetObjectFromFile(string dependencyFilePath)               
         {
-            object result;
-            result = System.IO.File.ReadAllText(dependencyFilePath) ;
-            return result;
+            return System.IO.File.ReadAllText(dependencyFilePath);
         }
     }
 }
